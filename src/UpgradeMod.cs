@@ -188,3 +188,23 @@ internal static class UpgradeSpawnPatch
         });
     }
 }
+
+/// <summary>Bâtiment ramassé : les lingots payés pour ses paliers sont rendus, puis son palier est oublié.</summary>
+[HarmonyLib.HarmonyPatch(typeof(BuildManager), nameof(BuildManager.RemoveBuild))]
+internal static class UpgradeRefundPatch
+{
+    static void Prefix(Build build)
+    {
+        // Only while the mod is active, so that vanilla mode or a disabled mod keeps the tiers.
+        if (!BuildUpgradePlugin.Active || !BuildUpgradePlugin.IsTarget(build)) return;
+        SCTCommon.Safe.Run("Amélioration (ramassage)", () =>
+        {
+            var entry = UpgradeStore.At(build.Position);
+            if (entry == null) return;
+            // Each amount is rounded down on its own: 10 and 5 at 75 % give 7 and 3.
+            for (int i = 0; i + 1 < entry.paid.Count; i += 2)
+                Game.Instance.player.AddResource((ResourceType)entry.paid[i], Mathf.FloorToInt(entry.paid[i + 1] * UpgradeShop.RefundRate));
+            UpgradeStore.Remove(entry);
+        });
+    }
+}

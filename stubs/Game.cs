@@ -75,6 +75,16 @@ public class BuildManager : MonoBehaviour
         tile.build = build;
         return build;
     }
+
+    /// <summary>The player's pickup: frees the tile and destroys the building.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RemoveBuild(Build build)
+    {
+        var tile = BlockManager.Instance.GetTile(build.Position);
+        tile.tileType = TileData.TileType.Empty;
+        tile.build = null;
+        Destroy(build.gameObject);
+    }
 }
 
 public class Build : MonoBehaviour

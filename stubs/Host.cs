@@ -19,7 +19,7 @@ using Object = UnityEngine.Object;
 
 public static class Host
 {
-    private const string Usage = "commands: place TYPE X Y, go X Y, give RESOURCE N, hold KEY SECONDS, frames N, "
+    private const string Usage = "commands: place TYPE X Y, pickup X Y, go X Y, give RESOURCE N, hold KEY SECONDS, frames N, "
         + "ui open|closed, pause on|off, lang fr|en, vision MODE, vanilla on|off, salvage off|BONUS, costs FACTOR, slot NAME, show";
     private static BuildInteractionPrompt _prompt;
 
@@ -116,6 +116,11 @@ public static class Host
                 var type = Enum.Parse<BuildType>(words[1], true);
                 if (tile == null || tile.build != null || type == BuildType.None) Console.WriteLine("? cannot place there");
                 else BuildManager.Instance.SpawnBuild(type, cell);
+                break;
+            case "pickup":
+                var build = BlockManager.Instance.GetTile(new Vector3Int(int.Parse(words[1]), int.Parse(words[2]), 0))?.build;
+                if (build == null) Console.WriteLine("? nothing to pick up there");
+                else BuildManager.Instance.RemoveBuild(build);
                 break;
             case "go": game.player.transform.position = new Vector3(int.Parse(words[1]) + 0.5f, int.Parse(words[2]) + 0.5f, 0f); break;
             case "give": game.player.AddResource(Enum.Parse<ResourceType>(words[1], true), int.Parse(words[2])); break;

@@ -139,6 +139,17 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
+    public void PickingUpAnUpgradedFurnaceGivesBackItsIngots()
+    {
+        const string TierTwo = Furnace + "give IronIngot 15\ngive CopperIngot 10\nhold U 0.7\nhold U 0.7\npickup 3 3\nshow\n";
+        var shows = Run(TierTwo + "salvage 0.25\n" + TierTwo).Split("prompt:");
+        Assert.Contains("resources: IronIngot 15, CopperIngot 10", shows[1]);
+        // 50 % plus the perks' 25 %, rounded down per payment: iron 10 + 5 gives 7 + 3.
+        Assert.Contains("resources: IronIngot 25, CopperIngot 17", shows[2]);
+        Assert.DoesNotContain("\"x\"", File.ReadAllText(SlotFile()));
+    }
+
+    [Fact]
     public void VanillaModeAndTheModSwitchedOffShowLevelZeroAndKeepTiers()
     {
         string output = Run(Furnace + AllIngots + "hold U 0.7\nvanilla on\nhold U 0.7\nshow\nvanilla off\nshow\n");
