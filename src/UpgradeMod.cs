@@ -208,3 +208,27 @@ internal static class UpgradeRefundPatch
         });
     }
 }
+
+/// <summary>Partie chargée : les paliers en cache sont relus, puis appliqués aux bâtiments recréés.</summary>
+[HarmonyLib.HarmonyPatch(typeof(SaveManager), nameof(SaveManager.LoadGame))]
+internal static class UpgradeLoadPatch
+{
+    static void Prefix() => SCTCommon.Safe.Run("Amélioration (chargement)", UpgradeStore.Reload);
+}
+
+[HarmonyLib.HarmonyPatch(typeof(BuildManager), nameof(BuildManager.LoadBuild))]
+internal static class UpgradeLoadBuildPatch
+{
+    static void Postfix(Build __result)
+    {
+        if (!BuildUpgradePlugin.IsTarget(__result)) return;
+        SCTCommon.Safe.Run("Amélioration (chargement)", () => BuildUpgradePlugin.Apply(__result));
+    }
+}
+
+/// <summary>Partie supprimée : ses paliers sont effacés avec elle.</summary>
+[HarmonyLib.HarmonyPatch(typeof(SaveManager), nameof(SaveManager.DeleteSave))]
+internal static class UpgradeDeleteSavePatch
+{
+    static void Postfix() => SCTCommon.Safe.Run("Amélioration (suppression)", UpgradeStore.Delete);
+}

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -62,6 +63,17 @@ public class BuildManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Build SpawnBuild(BuildType type, Vector3Int cell)
     {
+        var build = Create(type, cell);
+        SaveManager.Save();
+        return build;
+    }
+
+    /// <summary>The load's own path: re-creates a building of the loaded save.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Build LoadBuild(BuildType type, Vector3Int cell) => Create(type, cell);
+
+    private Build Create(BuildType type, Vector3Int cell)
+    {
         var gameObject = new GameObject(type.ToString());
         var build = gameObject.AddComponent<Build>();
         build.BuildType = type;
@@ -79,6 +91,12 @@ public class BuildManager : MonoBehaviour
     /// <summary>The player's pickup: frees the tile and destroys the building.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveBuild(Build build)
+    {
+        Free(build);
+        SaveManager.Save();
+    }
+
+    internal void Free(Build build)
     {
         var tile = BlockManager.Instance.GetTile(build.Position);
         tile.tileType = TileData.TileType.Empty;
@@ -182,4 +200,28 @@ public static class SaveManager
     public static string Slot = "slot1";
     /// <summary>The current slot's folder, under saves/ in the folder the game is started in.</summary>
     public static string SlotFolder => Path.GetFullPath(Path.Combine("saves", Slot));
+    private static string WorldFile => Path.Combine(SlotFolder, "world.sav");
+
+    /// <summary>Writes the world's buildings to the current slot, as they are placed or removed.</summary>
+    internal static void Save()
+    {
+        Directory.CreateDirectory(SlotFolder);
+        File.WriteAllLines(WorldFile, Resources.FindObjectsOfTypeAll<Build>().Select(b => $"{b.BuildType} {b.Position.x} {b.Position.y}"));
+    }
+
+    /// <summary>Clears the world and re-creates the current slot's buildings.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void LoadGame()
+    {
+        foreach (var build in Resources.FindObjectsOfTypeAll<Build>()) BuildManager.Instance.Free(build);
+        if (!File.Exists(WorldFile)) return;
+        foreach (var words in File.ReadAllLines(WorldFile).Select(line => line.Split(' ')))
+            BuildManager.Instance.LoadBuild(Enum.Parse<BuildType>(words[0]), new Vector3Int(int.Parse(words[1]), int.Parse(words[2]), 0));
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void DeleteSave()
+    {
+        if (File.Exists(WorldFile)) File.Delete(WorldFile);
+    }
 }

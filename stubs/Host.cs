@@ -20,7 +20,7 @@ using Object = UnityEngine.Object;
 public static class Host
 {
     private const string Usage = "commands: place TYPE X Y, pickup X Y, go X Y, give RESOURCE N, hold KEY SECONDS, frames N, "
-        + "ui open|closed, pause on|off, lang fr|en, vision MODE, vanilla on|off, salvage off|BONUS, costs FACTOR, slot NAME, show";
+        + "ui open|closed, pause on|off, lang fr|en, vision MODE, vanilla on|off, salvage off|BONUS, costs FACTOR, slot NAME, load, delete, show";
     private static BuildInteractionPrompt _prompt;
 
     public static int Main(string[] args)
@@ -29,6 +29,7 @@ public static class Host
         if (args.Length == 0) { Console.WriteLine("usage: Stubs PLUGIN.dll [--no-delete-row]"); return 2; }
         LoadPlugin(args[0]);
         BuildWorld(!args.Contains("--no-delete-row"));
+        Frame();
         for (string line; (line = Console.ReadLine()) != null; Frame())
         {
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -143,6 +144,8 @@ public static class Host
                 break;
             case "costs": SCTCommon.CraftCosts.Factor = float.Parse(words[1]); break;
             case "slot": SaveManager.Slot = words[1]; break;
+            case "load": SaveManager.LoadGame(); break;
+            case "delete": SaveManager.DeleteSave(); break;
             case "show": Show(); break;
             default: return false;
         }

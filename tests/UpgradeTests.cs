@@ -150,6 +150,16 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
+    public void LoadingTheSaveAppliesItsTiersAndDeletingItClearsThem()
+    {
+        Run(Furnace + "give IronIngot 10\nhold U 0.7\n");
+        var shows = Run("load\ngo 3 3\nshow\ndelete\nshow\n").Split("prompt:");
+        Assert.Contains("colour RGBA(0.45, 0.60, 1.00, 1.00), material SCT Upgrade Glow 1 glow RGBA(0.45, 0.60, 1.00, 1.00), consumption 2.2, reserve 150, capacity 15", shows[1]);
+        Assert.Contains("Upgrade (basic → Iron)", shows[2]);
+        Assert.False(File.Exists(SlotFile()));
+    }
+
+    [Fact]
     public void VanillaModeAndTheModSwitchedOffShowLevelZeroAndKeepTiers()
     {
         string output = Run(Furnace + AllIngots + "hold U 0.7\nvanilla on\nhold U 0.7\nshow\nvanilla off\nshow\n");
@@ -160,8 +170,9 @@ public class UpgradeTests : IDisposable
         Assert.Contains("task 3.2 s, input 12, output 0.8 s, light 4.5 / 2.25", shows[2]);
 
         EditConfig("Enabled = true", "Enabled = false");
-        output = Run("place furnace 5 5\ngo 5 5\n" + AllIngots + "hold U 0.7\nshow\n");
+        output = Run("load\ngo 3 3\n" + AllIngots + "hold U 0.7\nshow\n");
         Assert.Equal(0, Sounds(output));
+        Assert.Contains("colour RGBA(1.00, 1.00, 1.00, 1.00), material Sprites-Default, consumption 2, reserve 100, capacity 10, task 4 s", output);
         Assert.Contains("\"level\": 1", File.ReadAllText(SlotFile()));
     }
 }
