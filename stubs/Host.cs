@@ -139,8 +139,8 @@ public static class Host
             case "vision": SCTCommon.Palette.Vision = Enum.Parse<SCTCommon.ColorVision>(words[1], true); break;
             case "vanilla": SCTCommon.Vanilla.Active = Switch(words[1]); break;
             case "salvage":
-                SCTCommon.RefundBonus.SalvageActive = words[1] != "off";
                 SCTCommon.RefundBonus.Total = words[1] == "off" ? 0f : float.Parse(words[1]);
+                SCTCommon.RefundBonus.SalvageActive = words[1] != "off";
                 break;
             case "costs": SCTCommon.CraftCosts.Factor = float.Parse(words[1]); break;
             case "slot": SaveManager.Slot = words[1]; break;
