@@ -64,6 +64,8 @@ internal static class UpgradeStore
             catch (Exception e)
             {
                 BuildUpgradePlugin.Logger.LogWarning($"Paliers illisibles : {e.Message}");
+                // Keep the unreadable file aside, so the next Write doesn't overwrite its tiers.
+                try { File.Move(FilePath, FilePath + ".bak", true); } catch (Exception) { }
             }
             // Also covers a file that deserializes to null.
             return _state ?? (_state = new UpgradeSave());

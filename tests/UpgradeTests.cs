@@ -134,8 +134,9 @@ public class UpgradeTests : IDisposable
         Assert.DoesNotContain("\"level\": 2", File.ReadAllText(SlotFile()));
         Directory.CreateDirectory(Path.GetDirectoryName(SlotFile("slot3")));
         File.WriteAllText(SlotFile("slot3"), "not json");
-        output = Run("slot slot3\n" + Furnace + "show\n");
+        output = Run("slot slot3\n" + Furnace + "give IronIngot 10\nhold U 0.7\n");
         Assert.Contains("[Warning:Furnace Upgrade] Paliers illisibles", output);
+        Assert.Equal("not json", File.ReadAllText(SlotFile("slot3") + ".bak"));
     }
 
     [Fact]
