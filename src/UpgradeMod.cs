@@ -109,7 +109,7 @@ internal static class BuildStats
 {
     // Valeurs d'origine mises en cache par bâtiment : chaque application repart de la base,
     // les statistiques ne s'accumulent pas au fil des retraits et repositions.
-    private static readonly System.Collections.Generic.Dictionary<System.IntPtr, (float, float, int)> Base = new();
+    private static readonly System.Collections.Generic.Dictionary<System.IntPtr, (float consumption, float reserve, int capacity)> Base = new();
 
     public static void Apply(Build build, int level)
     {
@@ -122,9 +122,9 @@ internal static class BuildStats
             Base[build.Pointer] = original;
         }
         var def = BuildUpgradePlugin.Definition;
-        build.energyConsumption = original.Item1 * BuildUpgradeDefinition.At(def.Consumption, level);
-        build.maxEnergy = original.Item2 * BuildUpgradeDefinition.At(def.EnergyReserve, level);
-        build.maxCapacity = Mathf.RoundToInt(original.Item3 * BuildUpgradeDefinition.At(def.Storage, level));
+        build.energyConsumption = original.consumption * BuildUpgradeDefinition.At(def.Consumption, level);
+        build.maxEnergy = original.reserve * BuildUpgradeDefinition.At(def.EnergyReserve, level);
+        build.maxCapacity = Mathf.RoundToInt(original.capacity * BuildUpgradeDefinition.At(def.Storage, level));
     }
 }
 
